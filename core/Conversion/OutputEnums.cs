@@ -1,0 +1,66 @@
+namespace WpdConverter.Core.Conversion;
+
+/// <summary>
+/// Output targets. Several names share a value: ToString() returns the first declared name, which is
+/// what settings and presets store and read back, so the canonical names come first.
+/// </summary>
+public enum OutputFormat
+{
+    Auto,
+    Pdf,
+    Html,
+    Markdown,
+    Epub,
+    Docx,
+    Odt,
+    Rtf,
+    Txt,
+    Txl,
+    Csv,
+    Xls,
+    Xlsx,
+    Ods,
+    Archive,
+    WorksGraph,
+    Chart,
+    JsonGraph,
+    MetadataJson,
+    MetadataXml,
+    MetadataCsv,
+
+    Smart = Auto,
+    Keep = Auto,
+    Md = Markdown,
+    DocX = Docx,
+
+    // The Smart sub-targets chosen per family in the Smart combos.
+    PlainText = Txt,
+    RichText = Rtf,
+    Word = Docx,
+    WordWithImages = Odt,
+    WordXlsx = Xlsx,
+    Excel = Xls,
+    ExcelWithImages = Ods,
+}
+
+public enum OutputMode
+{
+    InPlaceAlongside,
+    InPlaceReplace,
+    MirrorStructure,
+
+    Alongside = InPlaceAlongside,
+    NewFilesAlongside = InPlaceAlongside,
+    Replace = InPlaceReplace,
+    ArchiveReplace = InPlaceReplace,
+    MirrorFolders = MirrorStructure,
+    MirrorReplace = MirrorStructure,
+    ConvertAndMove = MirrorStructure,
+}
+
+public enum ConflictResolution
+{
+    Overwrite,
+    Skip,
+    Rename,
+}
