@@ -1,0 +1,96 @@
+using System.IO.Compression;
+
+namespace WpdConverter.Core.Conversion;
+
+/// <summary>
+/// Opens zip archives found while scanning into extract roots under one temp folder, and remembers
+/// which archive each root came from so converted files can be placed by the archive plan.
+/// </summary>
+public static class ArchiveExtractor
+{
+    private static readonly object Gate = new();
+    private static readonly Dictionary<string, string> LiveRoots = new(); // extract root -> archive path
+
+    public static string TempRoot { get; } = Path.Combine(Path.GetTempPath(), "WorksConverter-extract");
+
+    /// <summary>Extracts the archive into a new extract root and returns that root.</summary>
+    public static string Extract(string archivePath)
+    {
+        var root = Path.Combine(TempRoot, Path.GetFileNameWithoutExtension(archivePath) + "-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(root);
+        try
+        {
+            ZipFile.ExtractToDirectory(archivePath, root);
+        }
+        catch
+        {
+            TryDelete(root);
+            throw;
+        }
+        lock (Gate)
+        {
+            LiveRoots[root] = Path.GetFullPath(archivePath);
+        }
+        return root;
+    }
+
+    /// <summary>Finds the archive an extracted file came from, and the file's path inside it.</summary>
+    public static bool TryGetSourceArchive(string extractedPath, out string archivePath, out string pathInArchive)
+    {
+        var full = Path.GetFullPath(extractedPath);
+        lock (Gate)
+        {
+            foreach (var (root, archive) in LiveRoots)
+            {
+                if (full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                {
+                    archivePath = archive;
+                    pathInArchive = Path.GetRelativePath(root, full);
+                    return true;
+                }
+            }
+        }
+        archivePath = pathInArchive = "";
+        return false;
+    }
+
+    public static IReadOnlyList<string> SnapshotExtractRoots()
+    {
+        lock (Gate)
+        {
+            return LiveRoots.Keys.ToList();
+        }
+    }
+
+    /// <summary>Deletes the extract roots that were live when the snapshot was taken.</summary>
+    public static void RetireExtractRoots(IEnumerable<string> snapshot)
+    {
+        foreach (var root in snapshot)
+        {
+            lock (Gate)
+            {
+                LiveRoots.Remove(root);
+            }
+            TryDelete(root);
+        }
+    }
+
+    public static void CleanupTempRoot()
+    {
+        lock (Gate)
+        {
+            LiveRoots.Clear();
+        }
+        TryDelete(TempRoot);
+    }
+
+    private static void TryDelete(string dir)
+    {
+        try
+        {
+            if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
+        }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+    }
+}
