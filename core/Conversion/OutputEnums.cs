@@ -64,3 +64,12 @@ public enum ConflictResolution
     Skip,
     Rename,
 }
+
+/// <summary>The kind of Works file, which decides what it can be converted to.</summary>
+public enum OutputFamily
+{
+    Unknown,
+    Word,
+    Spreadsheet,
+    Database,
+}
