@@ -8,7 +8,7 @@ public static class WorksFormatRegistry
         ".wps" or ".wpt" => OutputFamily.Word,
         ".wks" or ".xlr" => OutputFamily.Spreadsheet,
         ".wdb" => OutputFamily.Database,
-        _ => OutputFamily.Unknown,
+        _ => WorksFileDetector.DetectFamily(path),
     };
 
     public static bool IsDatabase(string path) => GetFamily(path) == OutputFamily.Database;
