@@ -1,0 +1,88 @@
+using WpdConverter.Core.Conversion;
+using WpdConverter.Core.Licensing;
+using WpdConverter.Core.Services;
+
+namespace WorksConverter.Tests;
+
+[Collection(ServicesCollection.Name)]
+public sealed class LicenseTests : FreshUserData
+{
+    [Fact]
+    public void Trial_RunsOut_AndStaysOut()
+    {
+        var licence = new LicenseManager(ConverterProduct.Works);
+        Assert.Equal(LicenseState.Trial, licence.GetStatus().State);
+        Assert.Equal(licence.TrialFileLimit, licence.GetStatus().TrialFilesRemaining);
+
+        licence.RecordConversions(licence.TrialFileLimit - 1);
+        licence.RecordConversions(-5);
+        Assert.Equal(LicenseState.Trial, licence.GetStatus().State);
+        Assert.Equal(1, licence.GetStatus().TrialFilesRemaining);
+
+        licence.RecordConversions(3);
+        var reopened = new LicenseManager(ConverterProduct.Works);
+        Assert.Equal(LicenseState.Expired, reopened.GetStatus().State);
+        Assert.Equal(0, reopened.GetStatus().TrialFilesRemaining);
+    }
+
+    [Theory]
+    [InlineData("not json")]
+    [InlineData("{\"FilesUsed\":-100,\"ActivatedKey\":null}")]
+    public void DamagedTrialRecord_CountsAsUsedUp(string content)
+    {
+        var licence = new LicenseManager(ConverterProduct.Works);
+        licence.RecordConversions(1);
+        var stateFile = Assert.Single(Directory.GetFiles(ConverterProduct.Works.DataDirectory));
+        File.WriteAllText(stateFile, content);
+
+        Assert.Equal(LicenseState.Expired, new LicenseManager(ConverterProduct.Works).GetStatus().State);
+    }
+
+    [Fact]
+    public async Task Activation_IsGrantedOnlyByAPositiveServerAnswer()
+    {
+        var licence = new LicenseManager(ConverterProduct.Works);
+        using var server = new LocalServer();
+        ServiceEndpoints.BaseUrl = server.Url;
+
+        server.Reply = _ => (403, "{\"activated\":false,\"message\":\"Unknown key.\"}");
+        var refused = await licence.ActivateAsync("ABCD-1234");
+        Assert.False(refused.Success);
+        Assert.Equal("Unknown key.", refused.Message);
+        Assert.Equal("license/activate {\"key\":\"ABCD-1234\"}", server.Received.Single());
+
+        server.Reply = _ => (200, "{\"activated\":false}");
+        Assert.False((await licence.ActivateAsync("ABCD-1234")).Success);
+        Assert.Equal(LicenseState.Trial, licence.GetStatus().State);
+
+        server.Reply = _ => (200, "{\"activated\":true,\"message\":\"Thanks.\"}");
+        Assert.True((await licence.ActivateAsync("ABCD-1234")).Success);
+        Assert.Equal(LicenseState.Activated, new LicenseManager(ConverterProduct.Works).GetStatus().State);
+    }
+
+    [Fact]
+    public async Task Activation_WithTheServerUnreachable_IsRefusedWithAReason()
+    {
+        ServiceEndpoints.BaseUrl = LocalServer.DeadUrl();
+        var licence = new LicenseManager(ConverterProduct.Works);
+
+        var result = await licence.ActivateAsync("ABCD-1234");
+
+        Assert.False(result.Success);
+        Assert.Contains("Could not reach the licence server", result.Message);
+        Assert.Equal(LicenseState.Trial, licence.GetStatus().State);
+    }
+
+    [Fact]
+    public void TrialPasses_ChargeEachFileOnce()
+    {
+        // Three files converted to three formats: charged on the first pass only.
+        Assert.Equal(new[] { 3, 0, 0 }, new[] { (true, true, 3), (true, false, 3), (true, false, 3) }
+            .Select(p => TrialPassAccounting.FilesToRecord(p.Item1, p.Item2, p.Item3)));
+        // The first format skipped every file: the pass that converts them is charged.
+        Assert.Equal(new[] { 0, 2, 1 }, new[] { (true, true, 0), (true, false, 2), (true, false, 3) }
+            .Select(p => TrialPassAccounting.FilesToRecord(p.Item1, p.Item2, p.Item3)));
+        Assert.Equal(0, TrialPassAccounting.FilesToRecord(false, true, 5));
+        Assert.Equal(4, TrialPassAccounting.FilesToRecord(true, true, 4));
+    }
+}
