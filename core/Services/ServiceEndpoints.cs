@@ -12,5 +12,5 @@ public static class ServiceEndpoints
 
     /// <summary>True when the failure means the server could not be reached (not the caller cancelling).</summary>
     internal static bool IsUnreachable(Exception ex, CancellationToken ct) =>
-        ex is HttpRequestException || (ex is TaskCanceledException && !ct.IsCancellationRequested);
+        ex is HttpRequestException or UriFormatException || (ex is TaskCanceledException && !ct.IsCancellationRequested);
 }

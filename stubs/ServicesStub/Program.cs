@@ -1,6 +1,6 @@
 // Stands in for the maker's web services: the update feed, licence activation (always refuses),
 // feedback/review intake, and the checkout and Plus pages (nothing can be bought here).
-// Usage: dotnet run --project stubs/ServicesStub [port] [latestVersion]
+// Usage: dotnet run --project stubs/ServicesStub -- [port] [latestVersion]
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -8,7 +8,7 @@ using System.Text.Json;
 var port = args.Length > 0 ? int.Parse(args[0]) : 5071;
 var configuredLatest = args.Length > 1 ? args[1] : null;
 var prefix = $"http://localhost:{port}/";
-var intakeFile = Path.Combine(Environment.CurrentDirectory, "servicesstub-received.jsonl");
+var intakeFile = Path.Combine(AppContext.BaseDirectory, "received.jsonl");
 
 using var listener = new HttpListener();
 listener.Prefixes.Add(prefix);
