@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using WorksConverter.App.Localization;
+using WorksConverter.App.Purchasing;
 using WpdConverter.Core.Conversion;
 using WpdConverter.Core.Licensing;
 using WpdConverter.Core.Services;
@@ -170,15 +171,15 @@ public partial class MainWindow : Window
         // null, which also takes the default arm.
         SmartDocFormatCombo.SelectedIndex = Properties.Settings.Default.SmartDocumentTarget?.ToLowerInvariant() switch
         {
-            "odt" => 1,
-            "rtf" => 2,
-            "txt" => 3,
+            "rtf" => 1,
+            "docx" => 2,
+            "odt" => 3,
             _ => 0
         };
         SmartSheetFormatCombo.SelectedIndex = Properties.Settings.Default.SmartSpreadsheetTarget?.ToLowerInvariant() switch
         {
-            "xls" => 1,
-            "csv" => 2,
+            "xlsx" => 1,
+            "xls" => 2,
             "ods" => 3,
             _ => 0
         };
@@ -186,8 +187,8 @@ public partial class MainWindow : Window
         UpdateArchiveOptionsVisibility();
         SmartImageFormatCombo.SelectedIndex = Properties.Settings.Default.SmartImageTarget?.ToLowerInvariant() switch
         {
-            "xlsx" => 1,
-            "xls" => 2,
+            "csv" => 1,
+            "xlsx" => 2,
             "ods" => 3,
             _ => 0
         };

@@ -1,20 +1,11 @@
 using System.IO;
 using WpdConverter.Core.Conversion;
-using WpdConverter.Core.Localization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using WorksConverter.App.Controls;
-using WorksConverter.App.Licensing;
-using WorksConverter.App.Preferences;
-using WorksConverter.App.Startup;
-using WorksConverter.App.Updates;
-using WorksConverter.App.Windows;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
 using Strings = WorksConverter.App.Localization.Strings;
-using WpdConverter.Core.Parsing;
-using WpdConverter.Preview;
 
 namespace WorksConverter.App.Views;
 
@@ -106,6 +97,7 @@ public partial class MainWindow : Window
         foreach (var file in folder.Files)
         {
             var fileNode = new TreeViewItem { Header = CreateFileHeader(file), Tag = file };
+            fileNode.MouseDoubleClick += (_, _) => new PreviewDialog(file.FullPath) { Owner = this }.ShowDialog();
             node.Items.Add(fileNode);
         }
 

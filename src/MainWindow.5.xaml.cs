@@ -7,9 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using WorksConverter.App.ApplicationSettings;
 using WpdConverter.Core.Conversion;
-using WpdConverter.Core.Diagnostics;
 using WpdConverter.Core.Preview;
 using PmdConverter.Preview;
 using WorksConverter.App.Localization;
@@ -51,7 +49,7 @@ public partial class MainWindow : Window
         CompletionDialog.Show(this, result, elapsed, outputFolder, format, trialSkippedCount, sessionLogPath);
         UpdateTrialBanner();
         RefreshLibraryRecents();
-        SetFooterStatus(ConversionLiveStatus.Completed(result.SuccessCount));
+        SetFooterStatus(ConversionLiveStatus.Completed(result.SuccessCount), live: false);
     }
 
 

@@ -6,22 +6,14 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using PmdConverter.Preview;
-using PmdConverter.Preview.Parsers;
-using ConfigurationManager = System.Configuration.ConfigurationManager;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using MessageBoxResult = System.Windows.MessageBoxResult;
 using Microsoft.Win32;
 using PmdConverter.Purchasing;
-using ScottPlot;
 using WorksConverter.App.Services;
-using WorksConverter.App.Services.Purchasing;
 using WorksConverter.App.ViewModels;
-using WorksConverter.Core.Converters;
-using WorksConverter.Core.Models;
-using ConverterService = WorksConverter.Core.Services.ConverterService;
-using FileQueueItem = WorksConverter.Core.Models.QueueItem;
 
 namespace WorksConverter.App.Views;
 

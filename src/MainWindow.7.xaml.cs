@@ -7,12 +7,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Microsoft.Win32;
 using WorksConverter.App.Services;
-using WorksConverter.Core.Conversion;
-using WorksConverter.Core.Licensing;
-using WorksConverter.Core.Scanning;
-using WorksConverter.Core.Services;
-using WorksConverter.Core.Settings;
-using WorksConverter.Core.Updates;
 
 namespace WorksConverter.App.Views;
 

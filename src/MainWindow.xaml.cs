@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using Forms = System.Windows.Forms;
 using PmdConverter.Purchasing;
 using WorksConverter.App.Localization;
 using WorksConverter.App.Store;

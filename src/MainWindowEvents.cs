@@ -7,7 +7,6 @@ using WorksConverter.App.ViewModels;
 using WpdConverter.Core.Conversion;
 using Microsoft.Win32;
 using WpdConverter.Core.Services;
-using WpdConverter.Core.Models;
 
 namespace WorksConverter.App.Views;
 
