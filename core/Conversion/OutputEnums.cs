@@ -1,8 +1,9 @@
 namespace WpdConverter.Core.Conversion;
 
 /// <summary>
-/// Output targets. Several names share a value: ToString() returns the first declared name, which is
-/// what settings and presets store and read back, so the canonical names come first.
+/// Output targets. Several names share a value, and ToString() gives one of them: the canonical name
+/// for Auto, Docx, Markdown, Odt, Rtf, Txt and Xls, but on .NET 10 the alias for Xlsx ("WordXlsx") and
+/// Ods ("ExcelWithImages"). Settings and presets store ToString(), so read back by parsing, not by name.
 /// </summary>
 public enum OutputFormat
 {
