@@ -178,9 +178,9 @@ public partial class MainWindow : Window
         };
         SmartSheetFormatCombo.SelectedIndex = Properties.Settings.Default.SmartSpreadsheetTarget?.ToLowerInvariant() switch
         {
-            "xlsx" => 1,
+            "xlsx" or "wordxlsx" => 1,
             "xls" => 2,
-            "ods" => 3,
+            "ods" or "excelwithimages" => 3,
             _ => 0
         };
         UpdateArchiveOutputDescription();
@@ -188,8 +188,8 @@ public partial class MainWindow : Window
         SmartImageFormatCombo.SelectedIndex = Properties.Settings.Default.SmartImageTarget?.ToLowerInvariant() switch
         {
             "csv" => 1,
-            "xlsx" => 2,
-            "ods" => 3,
+            "xlsx" or "wordxlsx" => 2,
+            "ods" or "excelwithimages" => 3,
             _ => 0
         };
         UpdateFormatLabel();
