@@ -104,7 +104,10 @@ public partial class WatchFolderWindow : Window
 
         StartButton.IsEnabled = false;
         _service ??= new ConversionService(App.Product);
-        if (!await _service.InitializeAsync())
+        var ready = await _service.InitializeAsync();
+        // Closed while LibreOffice was looked for: its Closed handler has run, so nothing may start now.
+        if (!IsVisible) return;
+        if (!ready)
         {
             StartButton.IsEnabled = true;
             Warn(ConversionService.BuildLibreOfficeMissingDialogMessage(App.Product));
@@ -218,6 +221,8 @@ public partial class WatchFolderWindow : Window
 
         try
         {
+            // The service's run: the plan first, then a pass a format; replaced sources go only in the finalize step.
+            _service.ApplyArchiveOutputPlan(s.Mode);
             for (var i = 0; i < s.Formats.Count; i++)
             {
                 var result = await _service.ConvertParallelAsync(files, s.Formats[i], s.Mode, s.OutputDirectory, _root,
@@ -232,6 +237,7 @@ public partial class WatchFolderWindow : Window
                 }
                 Log($"{FormatName(s.Formats[i])}: {result.SuccessCount} converted, {result.FailureCount} failed, {result.SkippedCount} skipped.");
             }
+            await _service.FinalizeArchivesAsync();
         }
         catch (OperationCanceledException)
         {
