@@ -36,7 +36,8 @@ public sealed class ConversionCompleteWindow : Window
             if (action != null)
                 buttons.Add(LibraryUi.Button(text, action));
         }
-        Add("Open output folder", actions.ViewOutputFolder);
+        // With outputs beside their sources there is no one output folder, and the host's action would do nothing.
+        Add("Open output folder", string.IsNullOrWhiteSpace(summary.OutputFolder) ? null : actions.ViewOutputFolder);
         Add("Save PDF report", actions.SavePdfReport);
         Add("Save CSV", actions.SaveCsv);
         Add("View log", actions.ViewLog);
