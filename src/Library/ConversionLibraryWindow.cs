@@ -92,6 +92,8 @@ public sealed class ConversionLibraryWindow : Window
         ShowTrial(hasPlus, result.Trial);
         if (!string.IsNullOrWhiteSpace(query) && !hasPlus)
             CompletionDialog.RefreshMainWindowLibraryRecents(Owner);
+        // Closed while searching: a closed window can own no dialog.
+        if (PresentationSource.FromVisual(this) is null) return;
         if (result.Refused)
         {
             _status.Text = "Search is not available: the free searches are used up.";

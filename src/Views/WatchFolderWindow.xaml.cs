@@ -106,7 +106,7 @@ public partial class WatchFolderWindow : Window
         _service ??= new ConversionService(App.Product);
         var ready = await _service.InitializeAsync();
         // Closed while LibreOffice was looked for: its Closed handler has run, so nothing may start now.
-        if (!IsVisible) return;
+        if (PresentationSource.FromVisual(this) is null) return;
         if (!ready)
         {
             StartButton.IsEnabled = true;
