@@ -1,7 +1,7 @@
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using PmdConverter.Purchasing;
+using WorksConverter.App;
 
 namespace PmdConverter.Preview.Views;
 
@@ -16,13 +16,7 @@ public sealed class ConversionCompleteWindow : Window
     public ConversionCompleteWindow(ConversionCompleteSummary summary, ConversionCompleteHostActions actions)
     {
         _actions = actions;
-        Title = "Conversion complete";
-        Width = 520;
-        SizeToContent = SizeToContent.Height;
-        ResizeMode = ResizeMode.NoResize;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ShowInTaskbar = false;
-        LibraryUi.Theme(this);
+        DialogSetup.Apply(this, "Conversion complete", 520);
 
         var panel = new StackPanel { Margin = new Thickness(24) };
         panel.Children.Add(LibraryUi.Text(summary.FailureCount > 0 ? "Conversion finished with errors" : "Conversion complete", size: 20, bold: true));
@@ -129,9 +123,9 @@ public sealed class ConversionCompleteWindow : Window
         if (enterKey != null)
             buttons.Add(LibraryUi.Button(ctas.EnterKeyButtonText ?? "Enter key", enterKey));
         if (!string.IsNullOrWhiteSpace(a.PlusMarketingUrl))
-            buttons.Add(LibraryUi.Button("Learn about Plus", () => OpenWithShell(a.PlusMarketingUrl)));
+            buttons.Add(LibraryUi.Button("Learn about Plus", () => LibraryUi.OpenWithShell(this, Title, a.PlusMarketingUrl)));
         if (!string.IsNullOrWhiteSpace(a.PlusPromoVideoPath))
-            buttons.Add(LibraryUi.Button("Watch the Plus video", () => OpenWithShell(a.PlusPromoVideoPath)));
+            buttons.Add(LibraryUi.Button("Watch the Plus video", () => LibraryUi.OpenWithShell(this, Title, a.PlusPromoVideoPath)));
         if (a.HideOffers != null && a.ShowHideOffersButton?.Invoke() == true)
             buttons.Add(LibraryUi.Button("Hide offers", () => { a.HideOffers(); _offersHidden = true; RefreshOffers(); }));
         var row = LibraryUi.Buttons(buttons.ToArray());
@@ -150,17 +144,5 @@ public sealed class ConversionCompleteWindow : Window
             LibraryMessageDialog.ShowInfo(this, "Purchase", "Could not open checkout.\n\n" + ex.Message);
         }
         RefreshOffers();
-    }
-
-    private void OpenWithShell(string target)
-    {
-        try
-        {
-            Process.Start(new ProcessStartInfo { FileName = target, UseShellExecute = true });
-        }
-        catch (Exception ex)
-        {
-            LibraryMessageDialog.ShowInfo(this, Title, "Could not open " + target + "\n\n" + ex.Message);
-        }
     }
 }

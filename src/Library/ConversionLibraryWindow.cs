@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -29,7 +28,7 @@ public sealed class ConversionLibraryWindow : Window
         Width = 720;
         Height = 560;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        LibraryUi.Theme(this);
+        DialogSetup.Theme(this);
 
         var top = new StackPanel { Margin = new Thickness(20, 20, 20, 0) };
         top.Children.Add(LibraryUi.Text("Conversion Library", size: 20, bold: true));
@@ -131,15 +130,5 @@ public sealed class ConversionLibraryWindow : Window
             OpenWithShell(path);
     }
 
-    private void OpenWithShell(string target)
-    {
-        try
-        {
-            Process.Start(new ProcessStartInfo { FileName = target, UseShellExecute = true });
-        }
-        catch (Exception ex)
-        {
-            LibraryMessageDialog.ShowInfo(this, "Conversion Library", "Could not open " + target + "\n\n" + ex.Message);
-        }
-    }
+    private void OpenWithShell(string target) => LibraryUi.OpenWithShell(this, "Conversion Library", target);
 }

@@ -1,31 +1,36 @@
+using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
+using WorksConverter.App;
 
 namespace PmdConverter.Preview.Views;
 
 /// <summary>Builds the library windows' parts in code, with the app's theme brushes.</summary>
 internal static class LibraryUi
 {
-    public static Window NewWindow(Window? owner, string title, double width)
+    public static Window NewWindow(Window? owner, string title, double width) => SetUp(new Window(), owner, title, width);
+
+    /// <summary>The app's dialog set-up, owned by owner (centred on the screen when there is none).</summary>
+    public static Window SetUp(Window window, Window? owner, string title, double width)
     {
-        var window = new Window
-        {
-            Title = title,
-            Width = width,
-            SizeToContent = SizeToContent.Height,
-            ResizeMode = ResizeMode.NoResize,
-            ShowInTaskbar = false,
-            WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-            Owner = owner
-        };
-        Theme(window);
+        window.Owner = owner;
+        DialogSetup.Apply(window, title, width);
+        if (owner == null)
+            window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
         return window;
     }
 
-    public static void Theme(Window window)
+    /// <summary>Opens a file, folder or address with the shell; says so in a message when it cannot.</summary>
+    public static void OpenWithShell(Window owner, string title, string target)
     {
-        window.SetResourceReference(Control.BackgroundProperty, "WindowBackgroundBrush");
-        window.SetResourceReference(Control.ForegroundProperty, "TextPrimaryBrush");
+        try
+        {
+            Process.Start(new ProcessStartInfo { FileName = target, UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            LibraryMessageDialog.ShowInfo(owner, title, "Could not open " + target + "\n\n" + ex.Message);
+        }
     }
 
     public static TextBlock Text(string text, string brushKey = "TextPrimaryBrush", double size = 13, bool bold = false)
@@ -70,14 +75,7 @@ public sealed class LibraryProgressDialog : Window
 
     private LibraryProgressDialog(Window? owner, string title, string message)
     {
-        Title = title;
-        Width = 380;
-        SizeToContent = SizeToContent.Height;
-        ResizeMode = ResizeMode.NoResize;
-        ShowInTaskbar = false;
-        WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen;
-        Owner = owner;
-        LibraryUi.Theme(this);
+        LibraryUi.SetUp(this, owner, title, 380);
         var bar = new ProgressBar { IsIndeterminate = true, Height = 6, Margin = new Thickness(0, 4, 0, 8) };
         bar.SetResourceReference(StyleProperty, "ModernProgressBar");
         var panel = new StackPanel { Margin = new Thickness(20) };

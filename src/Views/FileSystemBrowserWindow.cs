@@ -30,8 +30,7 @@ public abstract class FileSystemBrowserWindow : Window
         MinHeight = 300;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        SetResourceReference(BackgroundProperty, "WindowBackgroundBrush");
-        SetResourceReference(ForegroundProperty, "TextPrimaryBrush");
+        DialogSetup.Theme(this);
         foreach (var c in new Control[] { Entries, _pathBox })
         {
             c.SetResourceReference(BackgroundProperty, "SurfaceBrush");
@@ -39,7 +38,6 @@ public abstract class FileSystemBrowserWindow : Window
             c.SetResourceReference(BorderBrushProperty, "BorderBrush");
         }
         Note.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");
-        App.HookTitleBarTheme(this);
 
         var up = new Button { Content = "\u2191 Up", Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
         up.Click += (_, _) => Navigate(CurrentFolder.Length == 0 ? "" : Directory.GetParent(CurrentFolder)?.FullName ?? "");
