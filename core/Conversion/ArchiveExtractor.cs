@@ -24,7 +24,7 @@ public static class ArchiveExtractor
         }
         catch
         {
-            TryDelete(root);
+            ConversionService.TryDeleteDirectory(root);
             throw;
         }
         lock (Gate)
@@ -71,7 +71,7 @@ public static class ArchiveExtractor
             {
                 LiveRoots.Remove(root);
             }
-            TryDelete(root);
+            ConversionService.TryDeleteDirectory(root);
         }
     }
 
@@ -81,16 +81,6 @@ public static class ArchiveExtractor
         {
             LiveRoots.Clear();
         }
-        TryDelete(TempRoot);
-    }
-
-    private static void TryDelete(string dir)
-    {
-        try
-        {
-            if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
-        }
-        catch (IOException) { }
-        catch (UnauthorizedAccessException) { }
+        ConversionService.TryDeleteDirectory(TempRoot);
     }
 }
