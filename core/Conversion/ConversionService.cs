@@ -64,16 +64,7 @@ public sealed partial class ConversionService
             _replaceFailed.Clear();
             _runStarted = DateTime.Now;
         }
-        lock (LogGate)
-        {
-            try
-            {
-                Directory.CreateDirectory(_product.DataDirectory);
-                File.WriteAllText(GetLogFilePath(_product), $"[{_runStarted:yyyy-MM-dd HH:mm:ss}] Conversion run started ({mode}){Environment.NewLine}");
-            }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
-        }
+        Log($"Conversion run started ({mode})", startNew: true);
     }
 
     public async Task<ConversionResult> ConvertParallelAsync(
@@ -394,14 +385,17 @@ public sealed partial class ConversionService
         Log($"FAILED  {file.FullPath}: {error}");
     }
 
-    private void Log(string line)
+    /// <summary>Adds a line to the log; startNew replaces the log with it.</summary>
+    private void Log(string line, bool startNew = false)
     {
         lock (LogGate)
         {
             try
             {
                 Directory.CreateDirectory(_product.DataDirectory);
-                File.AppendAllText(GetLogFilePath(_product), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {line}{Environment.NewLine}");
+                var text = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {line}{Environment.NewLine}";
+                if (startNew) File.WriteAllText(GetLogFilePath(_product), text);
+                else File.AppendAllText(GetLogFilePath(_product), text);
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
