@@ -627,7 +627,7 @@ public partial class MainWindow
     private void InsertPatternToken_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement element) return;
-        var token = element.Tag?.ToString();
+        var token = (element.Tag ?? (element as ContentControl)?.Content)?.ToString();
         if (string.IsNullOrEmpty(token)) return;
 
         // The token goes in at the caret, and the caret then moves past it, so repeated clicks
