@@ -88,7 +88,7 @@ public partial class MainWindow : Window
                 e.Handled = true;
                 break;
             case Key.Enter:
-                Convert_Click(this, new RoutedEventArgs());
+                if (ConvertButton.IsEnabled) Convert_Click(this, new RoutedEventArgs());
                 e.Handled = true;
                 break;
             case Key.H:
