@@ -43,13 +43,14 @@ public static class ConversionHistory
 
     public static async Task SaveSessionAsync(ConversionSession session, ConverterProduct product)
     {
-        await Gate.WaitAsync();
+        // Off the caller's context: GetSessions waits for the gate synchronously on the UI thread.
+        await Gate.WaitAsync().ConfigureAwait(false);
         try
         {
             var sessions = Read(product);
             sessions.Add(session);
             Directory.CreateDirectory(HistoryDir(product));
-            await File.WriteAllTextAsync(HistoryFile(product), JsonSerializer.Serialize(sessions));
+            await File.WriteAllTextAsync(HistoryFile(product), JsonSerializer.Serialize(sessions)).ConfigureAwait(false);
         }
         finally
         {
