@@ -28,4 +28,12 @@ internal static class DialogSetup
         window.SetResourceReference(Control.ForegroundProperty, "TextPrimaryBrush");
         App.HookTitleBarTheme(window);
     }
+
+    /// <summary>An input box or list in the theme: surface background, text and border brushes.</summary>
+    public static void Field(Control control)
+    {
+        control.SetResourceReference(Control.BackgroundProperty, "SurfaceBrush");
+        control.SetResourceReference(Control.ForegroundProperty, "TextPrimaryBrush");
+        control.SetResourceReference(Control.BorderBrushProperty, "BorderBrush");
+    }
 }

@@ -31,12 +31,8 @@ public abstract class FileSystemBrowserWindow : Window
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         DialogSetup.Theme(this);
-        foreach (var c in new Control[] { Entries, _pathBox })
-        {
-            c.SetResourceReference(BackgroundProperty, "SurfaceBrush");
-            c.SetResourceReference(ForegroundProperty, "TextPrimaryBrush");
-            c.SetResourceReference(BorderBrushProperty, "BorderBrush");
-        }
+        DialogSetup.Field(Entries);
+        DialogSetup.Field(_pathBox);
         Note.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");
 
         var up = new Button { Content = "\u2191 Up", Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
