@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -29,7 +28,7 @@ public sealed class ConversionLibraryWindow : Window
         Width = 720;
         Height = 560;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        LibraryUi.Theme(this);
+        DialogSetup.Theme(this);
 
         var top = new StackPanel { Margin = new Thickness(20, 20, 20, 0) };
         top.Children.Add(LibraryUi.Text("Conversion Library", size: 20, bold: true));
@@ -92,6 +91,8 @@ public sealed class ConversionLibraryWindow : Window
         ShowTrial(hasPlus, result.Trial);
         if (!string.IsNullOrWhiteSpace(query) && !hasPlus)
             CompletionDialog.RefreshMainWindowLibraryRecents(Owner);
+        // Closed while searching: a closed window can own no dialog.
+        if (PresentationSource.FromVisual(this) is null) return;
         if (result.Refused)
         {
             _status.Text = "Search is not available: the free searches are used up.";
@@ -129,15 +130,5 @@ public sealed class ConversionLibraryWindow : Window
             OpenWithShell(path);
     }
 
-    private void OpenWithShell(string target)
-    {
-        try
-        {
-            Process.Start(new ProcessStartInfo { FileName = target, UseShellExecute = true });
-        }
-        catch (Exception ex)
-        {
-            LibraryMessageDialog.ShowInfo(this, "Conversion Library", "Could not open " + target + "\n\n" + ex.Message);
-        }
-    }
+    private void OpenWithShell(string target) => LibraryUi.OpenWithShell(this, "Conversion Library", target);
 }
