@@ -102,6 +102,21 @@ public class ConversionTests
     }
 
     [Fact]
+    public async Task TrialChargesEachFileThatAnyPassConverted()
+    {
+        var dir = TestEnvironment.NewDir("trial-passes");
+        var files = new[] { WorksSamples.WriteWps(Path.Combine(dir, "letter.wps")), WorksSamples.WriteWks(Path.Combine(dir, "sheet.wks")) };
+        var service = await StartAsync(OutputMode.Alongside);
+        service.ApplyArchiveOutputPlan(OutputMode.Alongside); // in the flow that charges, as the window does
+
+        // DOCX converts only the letter, XLSX only the sheet: two files converted, two charged.
+        var charged = TrialPassAccounting.FilesToRecord(true, true, (await PassAsync(service, files, OutputFormat.Docx)).SuccessCount);
+        charged += TrialPassAccounting.FilesToRecord(true, false, (await PassAsync(service, files, OutputFormat.Xlsx)).SuccessCount);
+
+        Assert.Equal(2, charged);
+    }
+
+    [Fact]
     public async Task MirrorKeepsRelativeFoldersAndCopiesSourceTimes()
     {
         var root = TestEnvironment.NewDir("mirror-src");

@@ -85,4 +85,21 @@ public sealed class LicenseTests : FreshUserData
         Assert.Equal(0, TrialPassAccounting.FilesToRecord(false, true, 5));
         Assert.Equal(4, TrialPassAccounting.FilesToRecord(true, true, 4));
     }
+
+    [Fact]
+    public async Task TrialPasses_OfRunsAtTheSameTime_AreChargedApart()
+    {
+        // The main window and the watch folder each run two passes, interleaved.
+        var bothFirstPassesDone = new TaskCompletionSource();
+        async Task<int> Run(int converted)
+        {
+            var charged = TrialPassAccounting.FilesToRecord(true, true, converted);
+            await bothFirstPassesDone.Task;
+            return charged + TrialPassAccounting.FilesToRecord(true, false, converted);
+        }
+        var main = Run(5);
+        var watch = Run(1);
+        bothFirstPassesDone.SetResult();
+        Assert.Equal((5, 1), (await main, await watch));
+    }
 }

@@ -64,6 +64,7 @@ public sealed partial class ConversionService
             _replaceFailed.Clear();
             _runStarted = DateTime.Now;
         }
+        TrialPassAccounting.BeginRun();
         Log($"Conversion run started ({mode})", startNew: true);
     }
 
@@ -197,6 +198,7 @@ public sealed partial class ConversionService
             var size = new FileInfo(outputPath).Length;
             lock (pass.Result)
                 pass.Result.SuccessfulFiles.Add(new ConvertedFile { SourceFile = file, OutputPath = shownPath, OutputFileSize = size });
+            TrialPassAccounting.NoteConverted(file.FullPath);
             Log($"OK      {file.FullPath} -> {shownPath}");
             if (pass.Mode == OutputMode.InPlaceReplace && !fromArchive)
                 lock (_gate) _replaceConverted.Add(file.FullPath);
