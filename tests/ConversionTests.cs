@@ -158,6 +158,22 @@ public class ConversionTests
     }
 
     [Fact]
+    public async Task AnOutputNamedLikeItsSourceDoesNotTakeItsPlace()
+    {
+        // A Works sheet found by its content under a .csv name, replaced by its CSV with "overwrite".
+        var dir = TestEnvironment.NewDir("source-name");
+        var source = WorksSamples.WriteWks(Path.Combine(dir, "sheet.csv"));
+        var service = await StartAsync(OutputMode.Replace);
+
+        var result = await PassAsync(service, new[] { source }, OutputFormat.Csv, OutputMode.Replace, conflict: ConflictResolution.Overwrite);
+        await service.FinalizeArchivesAsync();
+
+        var output = Assert.Single(result.SuccessfulFiles).OutputPath;
+        Assert.Equal(Path.Combine(dir, "sheet (1).csv"), output);
+        Assert.True(File.Exists(output));
+    }
+
+    [Fact]
     public async Task FormatsAFamilyCannotTakeAreSkippedWithAReason()
     {
         var dir = TestEnvironment.NewDir("unsupported");

@@ -78,6 +78,7 @@ public sealed partial class ConversionService
         var soffice = _soffice ??= LocateSoffice() ?? throw new InvalidOperationException(BuildLibreOfficeMissingDialogMessage(_product));
 
         var pass = new Pass(format, mode, outputDir, rootPath, keepFolderStructure, conflict, filenamePattern, preserveMetadata, soffice);
+        pass.Claimed.UnionWith(files.Select(f => f.FullPath)); // an output never takes a source's place
         var clock = Stopwatch.StartNew();
         var done = 0;
         long inputDone = 0;
