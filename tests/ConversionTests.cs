@@ -238,6 +238,30 @@ public class ConversionTests
     }
 
     [Fact]
+    public async Task TwoArchivesOfOneNameGetAZipEach()
+    {
+        var dir = TestEnvironment.NewDir("same-zips");
+        var export = TestEnvironment.NewDir("same-zips-export");
+        var files = new List<string>();
+        foreach (var folder in new[] { "a", "b" })
+        {
+            var content = TestEnvironment.NewDir("same-zips-content");
+            WorksSamples.WriteWps(Path.Combine(content, folder + ".wps"));
+            var zip = Path.Combine(dir, folder, "pack.zip");
+            Directory.CreateDirectory(Path.GetDirectoryName(zip)!);
+            ZipFile.CreateFromDirectory(content, zip);
+            files.Add(Path.Combine(ArchiveExtractor.Extract(zip), folder + ".wps"));
+        }
+        var service = await StartAsync(OutputMode.MirrorFolders, zip: true);
+
+        await PassAsync(service, files, OutputFormat.Txt, OutputMode.MirrorFolders, export, dir);
+
+        var zips = await service.FinalizeArchivesAsync();
+        Assert.Equal(2, zips.Distinct().Count());
+        Assert.Equal(2, zips.Count(File.Exists));
+    }
+
+    [Fact]
     public async Task ReportIsWrittenAsPdf()
     {
         var dir = TestEnvironment.NewDir("report");

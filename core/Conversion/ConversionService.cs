@@ -314,13 +314,11 @@ public sealed partial class ConversionService
         {
             if (_stagedArchives.TryGetValue(archive, out var staging)) return staging;
             string? zipPath = Path.Combine(baseDir, Path.GetFileNameWithoutExtension(archive) + "-converted.zip");
-            if (File.Exists(zipPath))
-                zipPath = conflict switch
-                {
-                    ConflictResolution.Skip => null,
-                    ConflictResolution.Rename => NextFreePath(zipPath, File.Exists),
-                    _ => zipPath,
-                };
+            // Two archives of one run that name the same zip are renamed rather than overwrite each other.
+            bool Staged(string p) => _stagedArchives.Values.Any(s => PathComparer.Equals(s.ZipPath, p));
+            bool Taken(string p) => File.Exists(p) || Staged(p);
+            if (Taken(zipPath) && !(conflict == ConflictResolution.Overwrite && !Staged(zipPath)))
+                zipPath = conflict == ConflictResolution.Skip ? null : NextFreePath(zipPath, Taken);
             staging = new ArchiveStaging(Directory.CreateTempSubdirectory("WorksConverter-zip-").FullName, zipPath);
             _stagedArchives[archive] = staging;
             return staging;
