@@ -238,6 +238,27 @@ public class ConversionTests
     }
 
     [Fact]
+    public async Task FilesFromAnArchiveInsideAnArchiveLandByTheOuterOnesPlan()
+    {
+        var dir = TestEnvironment.NewDir("nested-zip");
+        var inner = TestEnvironment.NewDir("nested-inner");
+        var outer = TestEnvironment.NewDir("nested-outer");
+        WorksSamples.WriteWps(Path.Combine(inner, "letter.wps"), "Nested");
+        ZipFile.CreateFromDirectory(inner, Path.Combine(outer, "inner.zip"));
+        ZipFile.CreateFromDirectory(outer, Path.Combine(dir, "outer.zip"));
+        var scanner = new DirectoryScanner(ConverterProduct.Works);
+        var scan = await scanner.ScanAsync(dir, true, null, CancellationToken.None, false);
+        var service = await StartAsync(OutputMode.Alongside);
+
+        var result = await service.ConvertParallelAsync(scanner.GetSelectedFiles(scan.RootFolder!), OutputFormat.Txt, OutputMode.Alongside,
+            null, dir, false, ConflictResolution.Rename, null, CancellationToken.None);
+
+        var expected = Path.Combine(dir, "outer (converted)", "inner", "letter.txt");
+        Assert.Equal(expected, Assert.Single(result.SuccessfulFiles).OutputPath);
+        Assert.Contains("Nested", Text(expected));
+    }
+
+    [Fact]
     public async Task TwoArchivesOfOneNameGetAZipEach()
     {
         var dir = TestEnvironment.NewDir("same-zips");

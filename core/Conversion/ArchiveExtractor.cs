@@ -46,6 +46,12 @@ public static class ArchiveExtractor
                 {
                     archivePath = archive;
                     pathInArchive = Path.GetRelativePath(root, full);
+                    // An archive found inside another lands by the outer one's plan, in a folder named after it.
+                    if (TryGetSourceArchive(archive, out var outer, out var inOuter))
+                    {
+                        archivePath = outer;
+                        pathInArchive = Path.Combine(Path.ChangeExtension(inOuter, null), pathInArchive);
+                    }
                     return true;
                 }
             }
