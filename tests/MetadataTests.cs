@@ -8,7 +8,12 @@ public class MetadataTests
     private sealed class Recorder : IProgress<(int Current, int Total)>
     {
         public (int Current, int Total) Last;
-        public void Report((int Current, int Total) value) => Last = value;
+        public Action? OnReport;
+        public void Report((int Current, int Total) value)
+        {
+            Last = value;
+            OnReport?.Invoke();
+        }
     }
 
     [Fact]
@@ -35,6 +40,20 @@ public class MetadataTests
         Assert.Equal("Spreadsheet", Cell(2, "Kind"));
         Assert.Equal("", Cell(2, "Title"));
         Assert.Equal((2, 2), progress.Last);
+    }
+
+    [Fact]
+    public async Task CancelledCsv_IsNotLeftBehind()
+    {
+        var dir = TestEnvironment.NewDir("metadata-cancel");
+        var sheets = new[] { "a.wks", "b.wks" }.Select(n => WorksSamples.WriteWks(Path.Combine(dir, n))).ToList();
+        var csv = Path.Combine(dir, "meta.csv");
+        using var cts = new CancellationTokenSource();
+        var cancelAfterFirst = new Recorder { OnReport = () => cts.Cancel() };
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => WpdMetadataExtractor.ExtractToCsvAsync(sheets, csv, cancelAfterFirst, cts.Token));
+
+        Assert.False(File.Exists(csv));
     }
 
     private static List<string> ParseCsvLine(string line)

@@ -30,7 +30,13 @@ public static class WpdMetadataExtractor
 
         for (var i = 0; i < list.Count; i++)
         {
-            ct.ThrowIfCancellationRequested();
+            if (ct.IsCancellationRequested)
+            {
+                // A cancelled export leaves no half-written CSV behind.
+                await writer.DisposeAsync();
+                File.Delete(csvPath);
+                ct.ThrowIfCancellationRequested();
+            }
             var path = list[i];
             var info = new FileInfo(path);
             var summary = info.Exists ? ReadSummary(path) : new Dictionary<uint, string>();
