@@ -32,10 +32,29 @@ public sealed class LicenseTests : FreshUserData
     {
         var licence = new LicenseManager(ConverterProduct.Works);
         licence.RecordConversions(1);
-        var stateFile = Assert.Single(Directory.GetFiles(ConverterProduct.Works.DataDirectory));
+        var stateFile = Assert.Single(Directory.GetFiles(ConverterProduct.Works.DataDirectory, "*.json"));
         File.WriteAllText(stateFile, content);
 
         Assert.Equal(LicenseState.Expired, new LicenseManager(ConverterProduct.Works).GetStatus().State);
+    }
+
+    [Fact]
+    public async Task Conversions_RecordedByAnotherInstanceMeanwhile_AreNotLost()
+    {
+        var licence = new LicenseManager(ConverterProduct.Works);
+        licence.RecordConversions(1);
+        var stateFile = Path.Combine(ConverterProduct.Works.DataDirectory, "license.json");
+        Task recording;
+        // Another instance of the app is recording 3 conversions while this one records 2.
+        using (new FileStream(stateFile + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+        {
+            recording = Task.Run(() => licence.RecordConversions(2));
+            await Task.Delay(300);
+            File.WriteAllText(stateFile, File.ReadAllText(stateFile).Replace("\"FilesUsed\":1,", "\"FilesUsed\":4,"));
+        }
+        await recording;
+
+        Assert.Equal(licence.TrialFileLimit - 6, licence.GetStatus().TrialFilesRemaining);
     }
 
     [Fact]

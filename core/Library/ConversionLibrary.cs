@@ -145,6 +145,7 @@ public sealed class ConversionLibrary
     private bool TryUseTrialSearch()
     {
         lock (Gate)
+        using (WpdConverter.Core.Licensing.StateFileLock.Acquire(_trialPath))
         {
             var used = LoadTrialUsed();
             if (used >= SearchTrialLimit)

@@ -44,7 +44,10 @@ public sealed class LicenseManager
     public LicenseStatus GetStatus()
     {
         StoredState state;
-        try { state = Load(); }
+        try
+        {
+            using (StateFileLock.Acquire(_statePath)) state = Load();
+        }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             return new LicenseStatus { State = LicenseState.Expired };
@@ -63,6 +66,7 @@ public sealed class LicenseManager
     {
         if (n <= 0) return;
         lock (Gate)
+        using (StateFileLock.Acquire(_statePath))
         {
             var state = Load();
             Save(state with { FilesUsed = state.FilesUsed + n });
@@ -102,6 +106,7 @@ public sealed class LicenseManager
         }
 
         lock (Gate)
+        using (StateFileLock.Acquire(_statePath))
             Save(Load() with { ActivatedKey = key });
         return new LicenseActivationResult
         {
@@ -137,5 +142,22 @@ public sealed class LicenseManager
         var temp = _statePath + ".tmp";
         File.WriteAllText(temp, JsonSerializer.Serialize(state));
         File.Move(temp, _statePath, overwrite: true);
+    }
+}
+
+/// <summary>
+/// Another instance of the app reads and writes the same per-user state file: each holds "&lt;file&gt;.lock"
+/// while it does, so no count is lost and no file is replaced while the other reads it.
+/// </summary>
+internal static class StateFileLock
+{
+    public static FileStream Acquire(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        for (var attempt = 0; ; attempt++)
+        {
+            try { return new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException) when (attempt < 100) { Thread.Sleep(50); }
+        }
     }
 }
