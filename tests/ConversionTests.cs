@@ -121,18 +121,18 @@ public class ConversionTests
     {
         var root = TestEnvironment.NewDir("mirror-src");
         var output = TestEnvironment.NewDir("mirror-out");
-        var wps = WorksSamples.WriteWps(Path.Combine(root, "2001", "memo.wps"));
+        var wps = WorksSamples.WriteWps(Path.Combine(root, "..2001", "memo.wps")); // a folder, not the parent
         var stamp = new DateTime(2001, 6, 1, 12, 0, 0, DateTimeKind.Utc);
         File.SetLastWriteTimeUtc(wps, stamp);
         var service = await StartAsync(OutputMode.MirrorFolders);
 
         var result = await PassAsync(service, new[] { wps }, OutputFormat.Txt, OutputMode.ConvertAndMove, output, root, keep: true, preserve: true);
 
-        var expected = Path.Combine(output, "2001", "memo.txt");
+        var expected = Path.Combine(output, "..2001", "memo.txt");
         Assert.Equal(expected, Assert.Single(result.SuccessfulFiles).OutputPath);
         Assert.Equal(stamp, File.GetLastWriteTimeUtc(expected));
         Assert.True(File.Exists(wps));
-        Assert.False(File.Exists(Path.Combine(root, "2001", "memo.txt")));
+        Assert.False(File.Exists(Path.Combine(root, "..2001", "memo.txt")));
     }
 
     [Fact]

@@ -274,7 +274,8 @@ public sealed partial class ConversionService
         var outputDir = pass.OutputDir!;
         if (!pass.Keep || string.IsNullOrEmpty(pass.RootPath)) return outputDir;
         var relative = Path.GetRelativePath(pass.RootPath, sourceDir);
-        return relative == "." || relative.StartsWith("..", StringComparison.Ordinal) || Path.IsPathRooted(relative)
+        return relative is "." or ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal)
+            || Path.IsPathRooted(relative)
             ? outputDir
             : Path.Combine(outputDir, relative);
     }
