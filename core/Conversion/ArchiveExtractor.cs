@@ -11,7 +11,10 @@ public static class ArchiveExtractor
     private static readonly object Gate = new();
     private static readonly Dictionary<string, string> LiveRoots = new(); // extract root -> archive path
 
-    public static string TempRoot { get; } = Path.Combine(Path.GetTempPath(), "WorksConverter-extract");
+    private static readonly string InstancesRoot = Path.Combine(Path.GetTempPath(), "WorksConverter-extract");
+
+    /// <summary>This instance's own folder: another instance of the app may be using its extractions meanwhile.</summary>
+    public static string TempRoot { get; } = Path.Combine(InstancesRoot, Environment.ProcessId.ToString());
 
     /// <summary>Extracts the archive into a new extract root and returns that root.</summary>
     public static string Extract(string archivePath)
@@ -87,6 +90,9 @@ public static class ArchiveExtractor
         {
             LiveRoots.Clear();
         }
-        ConversionService.TryDeleteDirectory(TempRoot);
+        // This instance's extractions, and those left by instances that have ended.
+        foreach (var dir in Directory.Exists(InstancesRoot) ? Directory.GetDirectories(InstancesRoot) : [])
+            if (dir == TempRoot || !int.TryParse(Path.GetFileName(dir), out var pid) || !ConversionService.IsRunning(pid))
+                ConversionService.TryDeleteDirectory(dir);
     }
 }
