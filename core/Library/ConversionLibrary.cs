@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
+using WpdConverter.Core.Licensing;
 
 namespace PmdConverter.Preview;
 
@@ -63,7 +64,7 @@ public sealed class ConversionLibrary
             var name = Path.GetFileName(folder);
             recents.Insert(0, new RecentLibrary(name.Length > 0 ? name : folder, folder,
                 fileCount ?? known?.FileCount, DateTimeOffset.UtcNow));
-            Save(_recentsPath, recents.Take(MaxRecents).ToList());
+            StateFile.WriteJson(_recentsPath, recents.Take(MaxRecents).ToList());
         }
     }
 
@@ -74,14 +75,14 @@ public sealed class ConversionLibrary
         {
             var recents = LoadRecents();
             if (recents.RemoveAll(r => PathComparer.Equals(r.FolderPath, folder)) > 0)
-                Save(_recentsPath, recents);
+                StateFile.WriteJson(_recentsPath, recents);
         }
     }
 
     public void ClearRecent()
     {
         lock (Gate)
-            Save(_recentsPath, new List<RecentLibrary>());
+            StateFile.WriteJson(_recentsPath, new List<RecentLibrary>());
     }
 
     public SearchTrialStatus GetSearchTrialStatus()
@@ -112,7 +113,7 @@ public sealed class ConversionLibrary
             var index = LoadIndex();
             foreach (var (path, text) in batch)
                 index[path] = text;
-            Save(_indexPath, index);
+            StateFile.WriteJson(_indexPath, index);
         }
         return batch.Count;
     }
@@ -145,12 +146,12 @@ public sealed class ConversionLibrary
     private bool TryUseTrialSearch()
     {
         lock (Gate)
-        using (WpdConverter.Core.Licensing.StateFileLock.Acquire(_trialPath))
+        using (StateFile.Lock(_trialPath))
         {
             var used = LoadTrialUsed();
             if (used >= SearchTrialLimit)
                 return false;
-            Save(_trialPath, new TrialState(used + 1));
+            StateFile.WriteJson(_trialPath, new TrialState(used + 1));
             return true;
         }
     }
@@ -173,14 +174,6 @@ public sealed class ConversionLibrary
     {
         try { return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) : null; }
         catch { return null; }
-    }
-
-    private static void Save<T>(string path, T value)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var temp = path + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(value));
-        File.Move(temp, path, true);
     }
 
     private static string Normalize(string folder) => Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));

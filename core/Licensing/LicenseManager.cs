@@ -46,7 +46,7 @@ public sealed class LicenseManager
         StoredState state;
         try
         {
-            using (StateFileLock.Acquire(_statePath)) state = Load();
+            using (StateFile.Lock(_statePath)) state = Load();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -66,10 +66,10 @@ public sealed class LicenseManager
     {
         if (n <= 0) return;
         lock (Gate)
-        using (StateFileLock.Acquire(_statePath))
+        using (StateFile.Lock(_statePath))
         {
             var state = Load();
-            Save(state with { FilesUsed = state.FilesUsed + n });
+            StateFile.WriteJson(_statePath, state with { FilesUsed = state.FilesUsed + n });
         }
     }
 
@@ -106,8 +106,8 @@ public sealed class LicenseManager
         }
 
         lock (Gate)
-        using (StateFileLock.Acquire(_statePath))
-            Save(Load() with { ActivatedKey = key });
+        using (StateFile.Lock(_statePath))
+            StateFile.WriteJson(_statePath, Load() with { ActivatedKey = key });
         return new LicenseActivationResult
         {
             Success = true,
@@ -134,30 +134,5 @@ public sealed class LicenseManager
         {
         }
         return new StoredState(TrialFileLimit, null);
-    }
-
-    private void Save(StoredState state)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(_statePath)!);
-        var temp = _statePath + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(state));
-        File.Move(temp, _statePath, overwrite: true);
-    }
-}
-
-/// <summary>
-/// Another instance of the app reads and writes the same per-user state file: each holds "&lt;file&gt;.lock"
-/// while it does, so no count is lost and no file is replaced while the other reads it.
-/// </summary>
-internal static class StateFileLock
-{
-    public static FileStream Acquire(string path)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        for (var attempt = 0; ; attempt++)
-        {
-            try { return new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
-            catch (IOException) when (attempt < 100) { Thread.Sleep(50); }
-        }
     }
 }
