@@ -319,15 +319,9 @@ public partial class MainWindow : Window
                     File.AppendAllText(logPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] UI: Pass {formatIndex + 1} complete — Success: {passResult.SuccessCount}, Failed: {passResult.FailureCount}\n");
                 }
 
-                SetFooterStatus(ConversionLiveStatus.PackingArchives(), live: true);
-                // Archives are packed once, after every format pass, so repacking sees all
-                // outputs.
-                var archivedPaths = await _conversionService.FinalizeArchivesAsync();
-                if (archivedPaths.Count > 0)
-                    File.AppendAllText(logPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] UI: Re-zipped {archivedPaths.Count} archive(s).\n");
-
                 // The metadata CSV is written only when at least one file succeeded. Its failures
-                // are swallowed so they cannot turn a finished conversion into an error dialog.
+                // are swallowed so they cannot turn a finished conversion into an error dialog. It is
+                // written before the archives are finalized, which removes the Replace-mode sources.
                 if (extractMetadata && aggregatedResult.SuccessCount > 0)
                 {
                     try
@@ -339,6 +333,13 @@ public partial class MainWindow : Window
                     }
                     catch { }
                 }
+
+                SetFooterStatus(ConversionLiveStatus.PackingArchives(), live: true);
+                // Archives are packed once, after every format pass, so repacking sees all
+                // outputs.
+                var archivedPaths = await _conversionService.FinalizeArchivesAsync();
+                if (archivedPaths.Count > 0)
+                    File.AppendAllText(logPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] UI: Re-zipped {archivedPaths.Count} archive(s).\n");
             }
 
             sw.Stop();
