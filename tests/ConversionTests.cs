@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Text.RegularExpressions;
 using WorksConverter.App.Services;
 using WpdConverter.Core.Conversion;
 
@@ -296,6 +297,7 @@ public class ConversionTests
         await ReportService.GenerateConversionReportAsync(path, result, TimeSpan.FromSeconds(75), dir, OutputFormat.Pdf, CancellationToken.None);
 
         Assert.StartsWith("%PDF", Text(path));
+        Assert.Single(Regex.Matches(Text(path), @"/Type\s*/Page(?!s)"));
     }
 
     /// <summary>Reports synchronously, so the test sees every report before the pass returns.</summary>

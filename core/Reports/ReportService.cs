@@ -17,7 +17,8 @@ public static class ReportService
         {
             var html = Path.Combine(work, "report.html");
             await File.WriteAllTextAsync(html, BuildHtml(result, elapsed, outputFolder, format), Encoding.UTF8, ct);
-            var pdf = await ConversionService.ConvertWithSofficeAsync(soffice, html, "pdf", work, ct);
+            // Writer's own HTML import: Writer/Web's PDF of this page starts with a blank page and loses the heading.
+            var pdf = await ConversionService.ConvertWithSofficeAsync(soffice, html, "pdf", work, ct, "HTML (StarWriter)");
             File.Move(pdf, path, overwrite: true);
         }
         finally
