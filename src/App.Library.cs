@@ -9,8 +9,8 @@ namespace WorksConverter.App;
 /// <summary>The Conversion Library's entry points: opening it, and feeding its index from conversions.</summary>
 public partial class App
 {
-    /// <summary>Nothing can be bought in this build, so Plus is never held.</summary>
-    public static bool HasPlusEntitlement => false;
+    /// <summary>Plus is held when the activated licence key includes it.</summary>
+    public static bool HasPlusEntitlement => LicenseManager.GetStatus().HasPlus;
 
     public static void EnsurePreviewConfigured()
     {

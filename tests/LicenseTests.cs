@@ -77,6 +77,12 @@ public sealed class LicenseTests : FreshUserData
         server.Reply = _ => (200, "{\"activated\":true,\"message\":\"Thanks.\"}");
         Assert.True((await licence.ActivateAsync("ABCD-1234")).Success);
         Assert.Equal(LicenseState.Activated, new LicenseManager(ConverterProduct.Works).GetStatus().State);
+        Assert.False(licence.GetStatus().HasPlus);
+
+        // Plus comes only with a key the server says includes it, and stays with that key.
+        server.Reply = _ => (200, "{\"activated\":true,\"plus\":true}");
+        Assert.True((await licence.ActivateAsync("PLUS-1234")).Success);
+        Assert.True(new LicenseManager(ConverterProduct.Works).GetStatus().HasPlus);
     }
 
     [Fact]

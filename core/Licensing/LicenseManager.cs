@@ -17,6 +17,8 @@ public sealed class LicenseStatus
 {
     public LicenseState State { get; init; }
     public int TrialFilesRemaining { get; init; }
+    /// <summary>The activated key includes Plus.</summary>
+    public bool HasPlus { get; init; }
 }
 
 public sealed class LicenseActivationResult
@@ -53,7 +55,7 @@ public sealed class LicenseManager
             return new LicenseStatus { State = LicenseState.Expired };
         }
         if (state.ActivatedKey is not null)
-            return new LicenseStatus { State = LicenseState.Valid };
+            return new LicenseStatus { State = LicenseState.Valid, HasPlus = state.Plus };
         var remaining = Math.Clamp(TrialFileLimit - state.FilesUsed, 0, TrialFileLimit);
         return new LicenseStatus
         {
@@ -107,7 +109,7 @@ public sealed class LicenseManager
 
         lock (Gate)
         using (StateFile.Lock(_statePath))
-            StateFile.WriteJson(_statePath, Load() with { ActivatedKey = key });
+            StateFile.WriteJson(_statePath, Load() with { ActivatedKey = key, Plus = answer.Plus });
         return new LicenseActivationResult
         {
             Success = true,
@@ -115,9 +117,10 @@ public sealed class LicenseManager
         };
     }
 
-    private sealed record Answer(bool Activated, string? Message);
+    /// <summary>The server's answer; Plus says whether the key includes Plus.</summary>
+    private sealed record Answer(bool Activated, string? Message, bool Plus = false);
 
-    private sealed record StoredState(int FilesUsed, string? ActivatedKey);
+    private sealed record StoredState(int FilesUsed, string? ActivatedKey, bool Plus = false);
 
     // A missing file is a fresh trial; a damaged one counts as a used-up trial, never a new one.
     private StoredState Load()
