@@ -128,6 +128,8 @@ namespace WorksConverter.App.Views
                 var metadataTask = _previewService.GetBasicMetadataAsync(filePath);
 
                 await Task.WhenAll(previewTask, metadataTask);
+                // A file paged away from meanwhile leaves the panels to the file now shown.
+                if (filePath != _filePaths[_currentIndex]) return;
 
                 var previewBytes = await previewTask;
                 var md = await metadataTask;
@@ -155,7 +157,7 @@ namespace WorksConverter.App.Views
             }
             catch (Exception ex)
             {
-                ShowError($"Error loading preview: {ex.Message}");
+                if (filePath == _filePaths[_currentIndex]) ShowError($"Error loading preview: {ex.Message}");
             }
         }
 
@@ -169,12 +171,13 @@ namespace WorksConverter.App.Views
             // LoadCurrentFile while a fetch is pending does not start a duplicate fetch.
             if (_exifLoaded) return;
             _exifLoaded = true;
+            // The path is read when the fetch starts. If the user pages on before it finishes,
+            // the older result is dropped, and the list is left to the file now shown.
+            var filePath = _filePaths[_currentIndex];
             try
             {
-                // The path is read when the fetch starts. If the user pages on before it finishes,
-                // the older result can still be written to the list.
-                var filePath = _filePaths[_currentIndex];
                 var exif = await _previewService.GetFullExifAsync(filePath);
+                if (filePath != _filePaths[_currentIndex]) return;
                 if (exif == null || exif.Count == 0)
                 {
                     ExifList.ItemsSource = new[] { new { Key = "EXIF", Value = "No EXIF metadata in this file." } };
@@ -186,7 +189,8 @@ namespace WorksConverter.App.Views
             }
             catch
             {
-                ExifList.ItemsSource = new[] { new { Key = "Error", Value = "Could not load EXIF data." } };
+                if (filePath == _filePaths[_currentIndex])
+                    ExifList.ItemsSource = new[] { new { Key = "Error", Value = "Could not load EXIF data." } };
             }
         }
 
