@@ -327,8 +327,10 @@ public partial class MainWindow : Window
         var query = FileSearchBox.Text?.Trim() ?? "";
 
         // The tree is always emptied first. On no match it stays empty and the count text shows
-        // the no-match status instead.
+        // the no-match status instead, until a later query shows files again.
         FileTreeView.Items.Clear();
+        if (FileCountText.Text == Strings.Status_NoMatching)
+            RefreshFileSelectionSummary();
 
         // An empty or whitespace query restores the full unfiltered tree.
         if (string.IsNullOrEmpty(query))

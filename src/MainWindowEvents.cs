@@ -87,6 +87,8 @@ public partial class MainWindow
 
         if (folderInfos.Count == 0)
         {
+            // The tree was cleared above, so the previous load's root goes with it.
+            _rootFolder = null;
             UpdateSourceFileCount(0);
             FileCountText.Text = Strings.Main_NoFilesFound;
             SetFooterIdleStatus(Strings.Main_Ready);
