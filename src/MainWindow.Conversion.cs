@@ -174,7 +174,7 @@ public partial class MainWindow : Window
         var sw = System.Diagnostics.Stopwatch.StartNew();
 
         // Service options are set before the pass loop and apply unchanged to every format pass.
-        _conversionService.SmartImageTarget = GetSmartDatabaseTarget();
+        _conversionService.SmartDatabaseTarget = GetSmartDatabaseTarget();
         _conversionService.SmartDocumentTarget = GetSmartDocumentTarget();
         _conversionService.SmartSpreadsheetTarget = GetSmartSpreadsheetTarget();
         _conversionService.ArchiveOutputAsZip = GetArchiveOutputAsZip();

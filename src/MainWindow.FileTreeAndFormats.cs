@@ -275,7 +275,7 @@ public partial class MainWindow : Window
         }
 
         UpdateFormatLabel();
-        UpdateSmartImagePanel();
+        UpdateSmartTargetsPanel();
         RefreshOutputPlan(null);
         // While settings are still being loaded, restoring the controls fires this handler.
         // Persisting then would write back half-restored values.
@@ -285,14 +285,14 @@ public partial class MainWindow : Window
         }
     }
 
-    private void UpdateSmartImagePanel()
+    private void UpdateSmartTargetsPanel()
     {
-        if (SmartImagePanel == null)
+        if (SmartTargetsPanel == null)
         {
             return;
         }
 
-        SmartImagePanel.Visibility = FormatSmart?.IsChecked == true
+        SmartTargetsPanel.Visibility = FormatSmart?.IsChecked == true
             ? Visibility.Visible
             : Visibility.Collapsed;
     }
@@ -301,7 +301,7 @@ public partial class MainWindow : Window
     {
         // The index must follow the combo's item order. A missing combo or no selection (-1) falls
         // to the default arm.
-        return SmartImageFormatCombo?.SelectedIndex switch
+        return SmartDatabaseFormatCombo?.SelectedIndex switch
         {
             1 => OutputFormat.Csv,
             2 => OutputFormat.WordXlsx,
@@ -332,7 +332,7 @@ public partial class MainWindow : Window
         };
     }
 
-    private void SmartImageFormat_Changed(object sender, SelectionChangedEventArgs e)
+    private void SmartDatabaseFormat_Changed(object sender, SelectionChangedEventArgs e)
     {
         RefreshOutputPlan(null);
         // The plan is refreshed even during loading, but the setting is saved only after loading.
@@ -446,7 +446,7 @@ public partial class MainWindow : Window
         FormatEpub.IsChecked = true;
         _suppressFormatCheck = false;
         UpdateFormatLabel();
-        UpdateSmartImagePanel();
+        UpdateSmartTargetsPanel();
         RefreshOutputPlan(null);
         if (_settingsLoaded)
         {
@@ -465,7 +465,7 @@ public partial class MainWindow : Window
         FormatSmart.IsChecked = true;
         _suppressFormatCheck = false;
         UpdateFormatLabel();
-        UpdateSmartImagePanel();
+        UpdateSmartTargetsPanel();
         RefreshOutputPlan(null);
         if (_settingsLoaded)
         {

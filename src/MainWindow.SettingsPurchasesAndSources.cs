@@ -72,9 +72,9 @@ public partial class MainWindow : Window
             case OutputFormat.Ods:
                 FormatSmart.IsChecked = true;
                 if (SmartSheetFormatCombo != null) SmartSheetFormatCombo.SelectedIndex = 2;
-                // Ods also resets the Smart image combo to its first entry, unlike the other sheet
+                // Ods also resets the Smart database combo to its first entry, unlike the other sheet
                 // formats.
-                if (SmartImageFormatCombo != null) SmartImageFormatCombo.SelectedIndex = 0;
+                if (SmartDatabaseFormatCombo != null) SmartDatabaseFormatCombo.SelectedIndex = 0;
                 break;
             case OutputFormat.Xlsx:
                 FormatSmart.IsChecked = true;
@@ -185,7 +185,7 @@ public partial class MainWindow : Window
         };
         UpdateArchiveOutputDescription();
         UpdateArchiveOptionsVisibility();
-        SmartImageFormatCombo.SelectedIndex = Properties.Settings.Default.SmartImageTarget?.ToLowerInvariant() switch
+        SmartDatabaseFormatCombo.SelectedIndex = Properties.Settings.Default.SmartImageTarget?.ToLowerInvariant() switch
         {
             "csv" => 1,
             "xlsx" or "wordxlsx" => 2,
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
             _ => 0
         };
         UpdateFormatLabel();
-        UpdateSmartImagePanel();
+        UpdateSmartTargetsPanel();
 
         // Load output mode
         switch (Properties.Settings.Default.LastOutputMode)

@@ -452,7 +452,7 @@ public partial class MainWindow : Window
             FormatSmart.IsChecked = true;
 
         UpdateFormatLabel();
-        UpdateSmartImagePanel();
+        UpdateSmartTargetsPanel();
         RefreshOutputPlan();
     }
 }

@@ -366,11 +366,11 @@ public partial class MainWindow
         var universalPlan = new List<string>();
         if (files.Count == 0) return (smartPlan, universalPlan);
 
-        var checked_ = GetCheckedFormats();
+        var checkedFormats = GetCheckedFormats();
         // An empty selection is planned as Smart, so the readout never goes blank just because no
         // format box is ticked.
-        if (checked_.Count == 0) checked_.Add(OutputFormat.Auto);
-        bool smart = checked_.Contains(OutputFormat.Auto);
+        if (checkedFormats.Count == 0) checkedFormats.Add(OutputFormat.Auto);
+        bool smart = checkedFormats.Contains(OutputFormat.Auto);
 
         if (smart)
         {
@@ -406,7 +406,7 @@ public partial class MainWindow
 
         // Each explicit format adds one line. Formats no file supports are left out, so the
         // universal group can be empty even when formats are checked.
-        foreach (var fmt in checked_.Where(f => f != OutputFormat.Auto))
+        foreach (var fmt in checkedFormats.Where(f => f != OutputFormat.Auto))
         {
             int eligible = files.Count(f => SupportsUniversalTarget(WorksFormatRegistry.GetFamily(f.FullPath), fmt));
             if (eligible == 0) continue;
@@ -510,7 +510,7 @@ public partial class MainWindow
         if (preset == null) return;
 
         // Format change handlers are muted while the checkboxes are set one by one, so they see
-        // only the finished set. The label and image panel are then refreshed once.
+        // only the finished set. The label and Smart targets panel are then refreshed once.
         _suppressFormatCheck = true;
         FormatSmart.IsChecked = preset.Formats.Contains("Auto");
         FormatPdf.IsChecked = preset.Formats.Contains("Pdf");
@@ -520,7 +520,7 @@ public partial class MainWindow
         EnsureAtLeastOneFormatSelected();
         _suppressFormatCheck = false;
         UpdateFormatLabel();
-        UpdateSmartImagePanel();
+        UpdateSmartTargetsPanel();
 
         // An unrecognised output mode leaves the current mode radio unchanged, unlike conflict
         // resolution below, which falls back to auto-rename.

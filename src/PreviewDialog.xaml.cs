@@ -132,7 +132,7 @@ namespace WorksConverter.App.Views
                 if (filePath != _filePaths[_currentIndex]) return;
 
                 var previewBytes = await previewTask;
-                var md = await metadataTask;
+                var metadata = await metadataTask;
 
                 if (previewBytes == null || previewBytes.Length == 0)
                 {
@@ -143,10 +143,10 @@ namespace WorksConverter.App.Views
                 var bitmap = CreateBitmapFromBytes(previewBytes);
                 PreviewImage.Source = bitmap;
 
-                FileNameText.Text = md.FileName;
-                FileSizeText.Text = FormatFileSize(md.FileSize);
-                DimensionsText.Text = md.Width > 0 && md.Height > 0 ? $"{md.Width} × {md.Height}" : "—";
-                DateTakenText.Text = md.DateTaken ?? "—";
+                FileNameText.Text = metadata.FileName;
+                FileSizeText.Text = FormatFileSize(metadata.FileSize);
+                DimensionsText.Text = metadata.Width > 0 && metadata.Height > 0 ? $"{metadata.Width} × {metadata.Height}" : "—";
+                DateTakenText.Text = metadata.DateTaken ?? "—";
 
                 LoadingPanel.Visibility = Visibility.Collapsed;
                 ContentPanel.Visibility = Visibility.Visible;

@@ -75,7 +75,7 @@ public class ConversionTests
         var service = await StartAsync(OutputMode.Alongside);
         service.SmartDocumentTarget = OutputFormat.RichText;
         service.SmartSpreadsheetTarget = OutputFormat.Csv;
-        service.SmartImageTarget = OutputFormat.WordXlsx;
+        service.SmartDatabaseTarget = OutputFormat.WordXlsx;
 
         var result = await PassAsync(service, files, OutputFormat.Smart);
 

@@ -27,7 +27,7 @@ public sealed partial class ConversionService
     public ConversionService(ConverterProduct product) => _product = product;
 
     /// <summary>The Smart target for databases.</summary>
-    public OutputFormat SmartImageTarget { get; set; } = FormatRegistry.DefaultTargetFor(OutputFamily.Database);
+    public OutputFormat SmartDatabaseTarget { get; set; } = FormatRegistry.DefaultTargetFor(OutputFamily.Database);
     public OutputFormat SmartDocumentTarget { get; set; } = FormatRegistry.DefaultTargetFor(OutputFamily.Word);
     public OutputFormat SmartSpreadsheetTarget { get; set; } = FormatRegistry.DefaultTargetFor(OutputFamily.Spreadsheet);
     public bool ArchiveOutputAsZip { get; set; }
@@ -251,7 +251,7 @@ public sealed partial class ConversionService
     /// <summary>Database first, then documents and spreadsheets, else the family's default.</summary>
     private OutputFormat SmartTargetFor(string path, OutputFamily family)
     {
-        if (WorksFormatRegistry.IsDatabase(path)) return SmartImageTarget;
+        if (WorksFormatRegistry.IsDatabase(path)) return SmartDatabaseTarget;
         return family switch
         {
             OutputFamily.Word => SmartDocumentTarget,

@@ -76,6 +76,7 @@ public sealed class Settings : ApplicationSettingsBase
     [UserScopedSetting, DefaultSettingValue("")]
     public string SmartSpreadsheetTarget { get => Get<string>(); set => Set(value); }
 
+    // The Smart database target, stored under this name.
     [UserScopedSetting, DefaultSettingValue("")]
     public string SmartImageTarget { get => Get<string>(); set => Set(value); }
 

@@ -115,7 +115,7 @@ public partial class WatchFolderWindow : Window
         }
         if (Enum.TryParse<OutputFormat>(Settings.Default.SmartDocumentTarget, out var doc)) _service.SmartDocumentTarget = doc;
         if (Enum.TryParse<OutputFormat>(Settings.Default.SmartSpreadsheetTarget, out var sheet)) _service.SmartSpreadsheetTarget = sheet;
-        if (Enum.TryParse<OutputFormat>(Settings.Default.SmartImageTarget, out var db)) _service.SmartImageTarget = db;
+        if (Enum.TryParse<OutputFormat>(Settings.Default.SmartImageTarget, out var db)) _service.SmartDatabaseTarget = db;
 
         try
         {
