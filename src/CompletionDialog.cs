@@ -56,11 +56,7 @@ public static class CompletionDialog
 
         var actions = new ConversionCompleteHostActions
         {
-            LeaveReview = () =>
-            {
-                var reviewWindow = new ReviewWindow { Owner = owner };
-                reviewWindow.ShowDialog();
-            },
+            LeaveReview = () => new ReviewWindow { Owner = owner }.ShowDialog(),
             ViewOutputFolder = () =>
             {
                 // Missing or blank folders are ignored silently, and a launch failure is swallowed

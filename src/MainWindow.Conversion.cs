@@ -13,12 +13,6 @@ using WpdConverter.Core.Licensing;
 using WpdConverter.Core.Services;
 using PmdConverter.Preview;
 using WorksConverter.App.Localization;
-using WpfShellMessageBox = System.Windows.MessageBox;
-
-using Window = System.Windows.Window;
-using ToolTipService = System.Windows.Controls.ToolTipService;
-
-
 
 namespace WorksConverter.App.Views;
 

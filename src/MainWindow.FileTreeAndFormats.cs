@@ -3,8 +3,6 @@ using WpdConverter.Core.Conversion;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Clipboard = System.Windows.Clipboard;
-using MessageBox = System.Windows.MessageBox;
 using Strings = WorksConverter.App.Localization.Strings;
 
 namespace WorksConverter.App.Views;

@@ -6,10 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using PmdConverter.Preview;
-using MessageBox = System.Windows.MessageBox;
-using MessageBoxButton = System.Windows.MessageBoxButton;
-using MessageBoxImage = System.Windows.MessageBoxImage;
-using MessageBoxResult = System.Windows.MessageBoxResult;
 using Microsoft.Win32;
 using PmdConverter.Purchasing;
 using WorksConverter.App.Services;
@@ -59,8 +55,7 @@ public partial class MainWindow : Window
 
     private void Logo_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-        var eggWindow = new EasterEggWindow(0) { Owner = this };
-        eggWindow.ShowDialog();
+        new EasterEggWindow(0) { Owner = this }.ShowDialog();
     }
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)

@@ -282,11 +282,11 @@ public partial class MainWindow
 
         // Collapse the (tall) Smart-mapping readout to a few lines until the
         // user asks for more; the small universal block is always shown whole.
-        bool overflow = main.Count > 6;
+        bool overflow = main.Count > OutputPlanTypeCap;
         // Only the Smart lines are capped. For example, 9 source types show 6 lines plus the
         // toggle "+ 3 more file types".
         IEnumerable<string> mainShown = (overflow && !_outputPlanExpanded)
-            ? main.Take(6)
+            ? main.Take(OutputPlanTypeCap)
             : main;
         foreach (var line in mainShown)
             OutputPlanList.Children.Add(CreatePlanLine(line, false));
@@ -312,7 +312,7 @@ public partial class MainWindow
             OutputPlanToggle.Visibility = Visibility.Visible;
             OutputPlanToggle.Text = _outputPlanExpanded
                 ? "▴  Show fewer file types"
-                : $"▾  + {main.Count - 6} more file types";
+                : $"▾  + {main.Count - OutputPlanTypeCap} more file types";
         }
         else
         {

@@ -140,8 +140,7 @@ namespace WorksConverter.App.Views
                     return;
                 }
 
-                var bitmap = CreateBitmapFromBytes(previewBytes);
-                PreviewImage.Source = bitmap;
+                PreviewImage.Source = CreateBitmapFromBytes(previewBytes);
 
                 FileNameText.Text = metadata.FileName;
                 FileSizeText.Text = FormatFileSize(metadata.FileSize);
